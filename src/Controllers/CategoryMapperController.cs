@@ -34,7 +34,7 @@ namespace CategoryMapper.Controllers
             CategoryMapperModel viewModel = new CategoryMapperModel();
 
             IList<Category> categories = _categoryRepository.GetRoot().Categories;
-            IEnumerable<CategoryMapperTreeItem> categoryTreeItems = categories.GetCategoryMapperTree('-');
+            IEnumerable<CategoryMapperTreeItem> categoryTreeItems = categories.GetCategoryMapperTree<Category>('-');
             // Option "0" is the placeholder; an ID of 0 matches no category, so no page shows as
             // selected.
             viewModel.Categories = new SelectListItem[] { new SelectListItem { Value = "0", Text = "Select Category" } }.Union(categoryTreeItems.Select(ctg => new SelectListItem { Value = ctg.Category.ID.ToString(), Text = ctg.Name }));
