@@ -27,18 +27,19 @@ public record SiteData(Category Categories, SitePage Root)
 	private static ContentReference Save(IContentRepository store, SitePage sitePage, ContentReference parent)
 	{
 		var page = new PageData { Name = sitePage.Name, ParentLink = parent };
-		var link = store.Save(WithProperties(page, sitePage.Properties), SaveAction.Publish, AccessLevel.NoAccess);
+		var saved = store.Save(WithProperties(page, sitePage.Properties), SaveAction.Publish, AccessLevel.NoAccess);
 		if (sitePage.Draft != null)
 		{
-			store.Save(WithProperties(store.Get<PageData>(link).CreateWritableClone(), sitePage.Draft), SaveAction.Save, AccessLevel.NoAccess);
+			store.Save(WithProperties(store.Get<PageData>(saved).CreateWritableClone(), sitePage.Draft), SaveAction.Save, AccessLevel.NoAccess);
 		}
 
+		var link = new ContentReference(saved.ID);
 		foreach (var child in sitePage.Children ?? new List<SitePage>())
 		{
-			Save(store, child, new ContentReference(link.ID));
+			Save(store, child, link);
 		}
 
-		return new ContentReference(link.ID);
+		return link;
 	}
 
 	private static PageData WithProperties(PageData page, Dictionary<string, List<int>> properties)

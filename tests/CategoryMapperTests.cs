@@ -28,6 +28,8 @@ public class CategoryMapperTests
 		return box.Success ? box.Value.Contains("checked=\"checked\"") : null;
 	}
 
+	private static string[] Rows(string html) => Regex.Matches(html, "<td>(\\S[^<]*)</td>").Select(m => m.Groups[1].Value).ToArray();
+
 	private static bool?[] Ticks(string html) => Enumerable.Range(0, 6).Select(i => Box(html, $"name=\"Pages[{i}].IsSelected\"")).ToArray();
 
 	// The pages form's fields as a browser posts them, with the given boxes ticked or not.
@@ -94,7 +96,7 @@ public class CategoryMapperTests
 		var html = await Client(site).GetStringAsync(Screen + "2");
 
 		Assert.Matches("Select Category</option>\\s*<option [^>]*>News</option>\\s*<option [^>]*>---Local</option>\\s*<option [^>]*>---World</option>\\s*<option [^>]*>Events<", html);
-		Assert.Equal(new[] { "Start", "---About", "------Team", "---Products", "------Widget", "---Contact" }, Regex.Matches(html, "<td>(\\S[^<]*)</td>").Select(m => m.Groups[1].Value));
+		Assert.Equal(new[] { "Start", "---About", "------Team", "---Products", "------Widget", "---Contact" }, Rows(html));
 		Assert.Equal(new bool?[] { true, true, true, false, true, null }, Ticks(html));
 		Assert.True(Box(html, "selectBranch(this, 3)"));
 		Assert.False(Box(html, "selectBranch(this, 2)"));
@@ -106,9 +108,10 @@ public class CategoryMapperTests
 	{
 		using var site = new WebApplicationFactory<Program>();
 		var client = Client(site);
-		Assert.Equal(new bool?[] { false, true, false, true, false, null }, Ticks(await client.GetStringAsync(Screen + "5")));
+		var html = await client.GetStringAsync(Screen + "5");
+		Assert.Equal(new bool?[] { false, true, false, true, false, null }, Ticks(html));
 
-		var form = UpdateForm(await client.GetStringAsync(Screen + "5"), new Dictionary<int, bool> { [1] = false, [2] = true });
+		var form = UpdateForm(html, new Dictionary<int, bool> { [1] = false, [2] = true });
 		Assert.Equal(HttpStatusCode.Redirect, (await client.PostAsync("/CategoryMapper/UpdateContents", form)).StatusCode);
 
 		Assert.Equal(new bool?[] { false, false, true, true, false, null }, Ticks(await client.GetStringAsync(Screen + "5")));
@@ -135,7 +138,7 @@ public class CategoryMapperTests
 		using var site = new WebApplicationFactory<Program>();
 		var html = await Client(site).GetStringAsync("/CategoryMapper/Mapping?categoryId=2&categoryPropertyName=");
 
-		Assert.Equal(6, Regex.Matches(html, "<td>(\\S[^<]*)</td>").Count);
+		Assert.Equal(6, Rows(html).Length);
 		Assert.All(Ticks(html), tick => Assert.Null(tick));
 	}
 

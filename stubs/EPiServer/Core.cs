@@ -42,10 +42,6 @@ namespace EPiServer.Core
 	/// </summary>
 	public class CategoryList : HashSet<int>, ICloneable
 	{
-		public CategoryList()
-		{
-		}
-
 		public CategoryList(IEnumerable<int> categoryIds) : base(categoryIds)
 		{
 		}
