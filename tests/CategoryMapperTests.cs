@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -5,7 +6,15 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using CategoryMapper;
+using EPiServer;
+using EPiServer.Core;
+using EPiServer.DataAccess;
+using EPiServer.Security;
+using EPiServer.ServiceLocation;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 // ServiceLocator.Current and ContentReference.RootPage are static, so each test starts its own
@@ -104,19 +113,52 @@ public class CategoryMapperTests
 	}
 
 	[Fact]
-	public async Task Update_AddsAndRemovesTheCategoryAndPublishesDrafts()
+	public async Task Update_AddsAndRemovesTheCategoryAndKeepsDraftsUnpublished()
 	{
 		using var site = new WebApplicationFactory<Program>();
 		var client = Client(site);
 		var html = await client.GetStringAsync(Screen + "5");
 		Assert.Equal(new bool?[] { false, true, false, true, false, null }, Ticks(html));
 
-		var form = UpdateForm(html, new Dictionary<int, bool> { [1] = false, [2] = true });
+		var form = UpdateForm(html, new Dictionary<int, bool> { [1] = false, [2] = true, [4] = true });
 		Assert.Equal(HttpStatusCode.Redirect, (await client.PostAsync("/CategoryMapper/UpdateContents", form)).StatusCode);
 
-		Assert.Equal(new bool?[] { false, false, true, true, false, null }, Ticks(await client.GetStringAsync(Screen + "5")));
-		// Widget was published from its draft, which also carries Local.
-		Assert.Equal(new bool?[] { false, false, false, false, true, null }, Ticks(await client.GetStringAsync(Screen + "3")));
+		html = await client.GetStringAsync(Screen + "5");
+		Assert.Equal(new bool?[] { false, false, true, true, true, null }, Ticks(html));
+		// Widget's draft, with Local, gains Events too but stays unpublished.
+		Assert.Equal(new bool?[] { false, false, false, false, false, null }, Ticks(await client.GetStringAsync(Screen + "3")));
+		Assert.Equal(new[] { 2, 3, 5 }, Draft().Order());
+
+		await client.PostAsync("/CategoryMapper/UpdateContents", UpdateForm(html, new Dictionary<int, bool> { [4] = false }));
+		Assert.False(Ticks(await client.GetStringAsync(Screen + "5"))[4]);
+		Assert.False(Ticks(await client.GetStringAsync(Screen + "3"))[4]);
+		Assert.Equal(new[] { 2, 3 }, Draft().Order());
+	}
+
+	[Fact]
+	public async Task Update_FailsWhenASaveFails()
+	{
+		using var example = new WebApplicationFactory<Program>();
+		var site = example.WithWebHostBuilder(b => b.ConfigureTestServices(services =>
+			services.AddSingleton<IContentRepository>(provider => new FailingSaves((InMemoryContentStore)provider.GetRequiredService<IContentLoader>()))));
+		var client = Client(site);
+		var form = UpdateForm(await client.GetStringAsync(Screen + "5"), new Dictionary<int, bool> { [0] = true });
+
+		Assert.Equal(HttpStatusCode.InternalServerError, (await client.PostAsync("/CategoryMapper/UpdateContents", form)).StatusCode);
+	}
+
+	// Widget's newest version, where the editor's draft is, in the store of the site last started.
+	private static CategoryList Draft() =>
+		(CategoryList)ServiceLocator.Current.GetInstance<IContentRepository>().Get<PageData>(new ContentReference(6)).GetCategoryMapperLatestVersion()["PageCategory"];
+
+	// The example site's store, whose saves fail as a real store's may.
+	private class FailingSaves(InMemoryContentStore store) : IContentRepository
+	{
+		public ContentReference Save(IContent content, SaveAction action, AccessLevel access) => throw new InvalidOperationException("The store is down.");
+		public T Get<T>(ContentReference contentLink) where T : IContentData => store.Get<T>(contentLink);
+		public bool TryGet<T>(ContentReference contentLink, out T content) where T : IContentData => store.TryGet(contentLink, out content);
+		public IEnumerable<T> GetChildren<T>(ContentReference contentLink) where T : IContentData => store.GetChildren<T>(contentLink);
+		public IEnumerable<ContentReference> GetDescendents(ContentReference contentLink) => store.GetDescendents(contentLink);
 	}
 
 	[Fact]

@@ -217,8 +217,15 @@ namespace CategoryMapper.Controllers
         private void AddCategoryToContent(PageData content, Category category, string categoryPropertyName)
         {
             // The edit starts from the latest version, not the loaded one, so an unsaved draft's
-            // other changes are carried forward.
+            // other changes are carried forward. Where that is a newer draft, the loaded version
+            // gets the category published first, and the draft is saved after it, unpublished.
             PageData versionContent = content.GetCategoryMapperLatestVersion();
+            if (versionContent.ContentLink != content.ContentLink)
+            {
+                PageData publishedClone = content.CreateWritableClone();
+                (publishedClone[categoryPropertyName] as CategoryList).Add(category.ID);
+                SaveContent(publishedClone);
+            }
             PageData contentClone = versionContent.CreateWritableClone();
             // Unlike removal, there is no null check here, so a page whose property is not a
             // CategoryList throws in Add.
@@ -230,6 +237,12 @@ namespace CategoryMapper.Controllers
         private void RemoveCategoryFromContent(PageData content, Category category, string categoryPropertyName)
         {
             PageData versionContent = content.GetCategoryMapperLatestVersion();
+            if (versionContent.ContentLink != content.ContentLink && content[categoryPropertyName] is CategoryList)
+            {
+                PageData publishedClone = content.CreateWritableClone();
+                (publishedClone[categoryPropertyName] as CategoryList).Remove(category.ID);
+                SaveContent(publishedClone);
+            }
             PageData contentClone = versionContent.CreateWritableClone();
             CategoryList catrgories = contentClone[categoryPropertyName] as CategoryList;
             // A page without a CategoryList under that name is left untouched and nothing is
@@ -256,14 +269,14 @@ namespace CategoryMapper.Controllers
                 }
                 else
                 {
-                    // Any other version is published as a forced new version, which is then marked
-                    // as the common draft so editors keep working from it.
-                    var contentRef = _contentRepository.Save(content, EPiServer.DataAccess.SaveAction.Publish | EPiServer.DataAccess.SaveAction.ForceNewVersion, EPiServer.Security.AccessLevel.NoAccess);
+                    // Any other version is saved, unpublished, as a forced new version, which is then
+                    // marked as the common draft so editors keep working from it.
+                    var contentRef = _contentRepository.Save(content, EPiServer.DataAccess.SaveAction.Save | EPiServer.DataAccess.SaveAction.ForceNewVersion, EPiServer.Security.AccessLevel.NoAccess);
                     _contentVersionRepository.SetCommonDraft(contentRef);
                 }
             }
             catch (Exception)
-            {   }
+            { throw; }
         }
     }
 }
