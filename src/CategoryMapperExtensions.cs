@@ -48,9 +48,7 @@ namespace CategoryMapper
 
 			// Starting at -1 puts direct children of contentLink at Level -1 with a
 			// three-character indent, one step ahead of Level.
-			var result = GetCategoryMapperContentFolderChildren<TChild>(contentLoader, contentLink, -1, treeChar);
-
-			return result;
+			return GetCategoryMapperContentFolderChildren<TChild>(contentLoader, contentLink, -1, treeChar);
 		}
 
 		private static IEnumerable<CategoryMapperPageTreeItem> GetCategoryMapperContentFolderChildren<TChild>(IContentLoader contentLoader, ContentReference parent, int level, char treeChar = '-')

@@ -102,9 +102,9 @@ namespace CategoryMapper.Controllers
             // children). The walk from the root page fills it before the tree is built, so each
             // node is looked up rather than walked again.
             Dictionary<int, Tuple<bool, bool>> memo = new Dictionary<int, Tuple<bool, bool>>();
-            bool childrenSelectionInfo = GetCategoryMapperChildsSelectionInfo(categoryId, categoryPropertyName, ContentReference.RootPage.ID, memo);
+            GetCategoryMapperChildsSelectionInfo(categoryId, categoryPropertyName, ContentReference.RootPage.ID, memo);
 
-            List<CategoryMapperContentTreeItem> models = ((ContentReference)ContentReference.RootPage).GetCategoryMapperTree<PageData>('-').Select(pageTreeItm =>
+            return ContentReference.RootPage.GetCategoryMapperTree<PageData>('-').Select(pageTreeItm =>
             {
                 PageData page = _contentLoader.Get<PageData>(new ContentReference(pageTreeItm.ContentLink.ID));
                 CategoryMapperContentTreeItem model = new CategoryMapperContentTreeItem
@@ -135,8 +135,6 @@ namespace CategoryMapper.Controllers
                 }
                 return model;
             }).ToList();
-
-            return models;
         }
 
         private bool GetCategoryMapperChildsSelectionInfo(int categoryId, string categoryPropertyName, int contentId, Dictionary<int, Tuple<bool, bool>> memo)
